@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using JALVIRIO.Utilities.Communications;
+using Xunit;
+
+namespace Tests
+{
+    public class SocketTests
+    {
+        [Fact]
+        public void UdpServerReceivesWhatUdpClientSends()
+        {
+            int port = Net.FreePort();
+            string received = null;
+            var got = new ManualResetEventSlim();
+            var server = new UDP_Server(port);
+            server.IncomingUDPMessage += (s, e) => { received = e.Message; got.Set(); };
+            server.Start();
+            try
+            {
+                UDP_Client.SendMessage("127.0.0.1", port, "hello udp", false);
+
+                Assert.True(got.Wait(5000));
+                Assert.Equal("hello udp", received);
+            }
+            finally
+            {
+                server.Stop();
+                server.Dispose();
+            }
+        }
+
+        [Fact]
+        public void UdpServerRefusesAPortOutOfRange()
+        {
+            var server = new UDP_Server();
+
+            var error = Assert.Throws<ArgumentException>(() => server.Port = 70000);
+            Assert.Contains("70000", error.Message);
+        }
+
+        [Fact]
+        public void TcpServerSendsToConnectedClientsAndRefusesABusyPort()
+        {
+            int port = Net.FreePort();
+            using (var server = new TCP_Server(port))
+            using (var client = new TcpClient("127.0.0.1", port))
+            {
+                // The server accepts in the background: send until the client has data.
+                for (int i = 0; i < 100 && client.Available == 0; i++)
+                {
+                    server.SendMsg("hello tcp\r\n");
+                    Thread.Sleep(50);
+                }
+                Assert.Equal("hello tcp", new StreamReader(client.GetStream()).ReadLine());
+
+                Assert.Throws<SocketException>(() => new TCP_Server(port));
+            }
+        }
+    }
+}
