@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -28,7 +27,7 @@ namespace Tests
                 smtp.BeginOutputReadLine();
                 try
                 {
-                    WaitForListener(port);
+                    Net.WaitForListener(port);
                     string attachment = Path.Combine(Path.GetTempPath(), "attached-" + Guid.NewGuid().ToString("N") + ".txt");
                     File.WriteAllText(attachment, "attached text");
 
@@ -54,22 +53,6 @@ namespace Tests
                 finally
                 {
                     smtp.Kill();
-                }
-            }
-        }
-
-        private static void WaitForListener(int port)
-        {
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", port)) return;
-                }
-                catch (SocketException)
-                {
-                    if (i == 100) throw;
-                    Thread.Sleep(100);
                 }
             }
         }

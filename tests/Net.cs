@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace Tests
 {
@@ -13,6 +14,23 @@ namespace Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>Waits up to 30 s until a server accepts connections on the loopback port.</summary>
+        public static void WaitForListener(int port)
+        {
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port)) return;
+                }
+                catch (SocketException)
+                {
+                    if (i == 300) throw;
+                    Thread.Sleep(100);
+                }
+            }
         }
     }
 }

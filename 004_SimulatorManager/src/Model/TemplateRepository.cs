@@ -220,9 +220,8 @@ namespace SimulatorManager.Model
                         }
                     }
 
-                    // The end is the first release at or after the start, or now if there is none.
-                    // If a release falls exactly on the start, the end equals the start.
-                    var xmlrelease1 = context.configuration_xml_release.OrderBy(tm => tm.release_timestamp).Where(tm => (tm.ship.ship_id == shipid) && (tm.release_timestamp >= startdatetime)).FirstOrDefault();
+                    // The end is the first release after the start, or now if there is none.
+                    var xmlrelease1 = context.configuration_xml_release.OrderBy(tm => tm.release_timestamp).Where(tm => (tm.ship.ship_id == shipid) && (tm.release_timestamp > startdatetime)).FirstOrDefault();
 
                     if (xmlrelease1 != null)
                     {
@@ -296,7 +295,7 @@ namespace SimulatorManager.Model
                     msgQuery = (from tm in context.messages 
                                 where tm.message_definition_id == msgdefId  && tm.timestamp <= enddate && tm.timestamp >= startdate
                                 orderby tm.timestamp
-                                select tm).Skip(mult).Take(3000);
+                                select tm).Skip(mult).Take(6000);
 
                     if (msgQuery != null)
                     {

@@ -82,9 +82,8 @@ namespace SimulatorManager.ViewModel
       {
          try
          {
-            // Port is parsed as a signed 16-bit value, so only 0 to 32767 fit. For example,
-            // "40000" overflows and is reported by the catch below.
-            this.udpServer = new UDP_Server((int)Int16.Parse(_port));
+            // A port that does not parse, or lies outside 0 to 65535, is reported by the catch below.
+            this.udpServer = new UDP_Server(int.Parse(_port));
 
             // Only multicast changes the server flags and group. For broadcast the server is
             // started as constructed.
@@ -115,11 +114,10 @@ namespace SimulatorManager.ViewModel
          try
          {
             // Sends through the static UDP_Client, not udpServer, to IpText and Port on every
-            // call. The port is re-parsed each time with the same 16-bit range. The last argument
-            // is true only for multicast.
+            // call. The port is re-parsed each time. The last argument is true only for multicast.
             UDP_Client.SendMessage(
                this.IpText,
-               (int)Int16.Parse(_port),
+               int.Parse(_port),
                dataObj.message_value,
                (this.CurrentUDP == UDP.Multicast) ? true : false);
 
