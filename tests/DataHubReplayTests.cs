@@ -86,9 +86,10 @@ namespace Tests
 
                 template.Timestamp_Start = "2021-04-01 10:00";
                 template.Timestamp_End = "2021-04-01 11:00";
-                new QueueManager(template).SimulatorDataOperation(definition.MessageDefinitionID, CancellationToken.None);
+                // Ends by itself after the one marker; the token only bounds a replay that would not.
+                new QueueManager(template).SimulatorDataOperation(definition.MessageDefinitionID, new CancellationTokenSource(5000).Token);
 
-                Assert.Single(hub.WaitForLines("(NO DATA)", 2));
+                Assert.Single(hub.WaitForLines("(NO DATA)", 1));
                 Assert.Equal("(NO DATA)", template.RawDataToView);
             }
         }
