@@ -72,19 +72,19 @@ namespace Tests
             Db.AddRelease(owner.ship_id, first, a);
             Db.AddRelease(owner.ship_id, second, b);
 
+            // One repository, as in one template window: each Go lists only its own release.
+            var repo = new TemplateRepository();
+            repo.GetMessageDefiniteionInfo(owner.ship_id, second.AddDays(1));
+            Assert.Equal(new[] { "B" }, repo.AllMessageDefSets.Select(d => d.MessageDefinitionName));
+            Assert.InRange(repo.EndDateTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
+
             foreach (DateTime start in new[] { first.AddDays(10), first, first.AddDays(-10) })
             {
-                var repo = new TemplateRepository();
                 repo.GetMessageDefiniteionInfo(owner.ship_id, start);
                 Assert.Equal(new[] { "A" }, repo.AllMessageDefSets.Select(d => d.MessageDefinitionName));
                 Assert.Equal(a.MessageDefinitionID, repo.AllMessageDefSets[0].MessageDefinitionID);
                 Assert.Equal(second, repo.EndDateTime);
             }
-
-            var latest = new TemplateRepository();
-            latest.GetMessageDefiniteionInfo(owner.ship_id, second.AddDays(1));
-            Assert.Equal(new[] { "B" }, latest.AllMessageDefSets.Select(d => d.MessageDefinitionName));
-            Assert.InRange(latest.EndDateTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
         [Fact]

@@ -198,6 +198,8 @@ namespace SimulatorManager.Model
                     // Uses the latest release at or before the start as the set of definitions in
                     // force.
                     var xmlrelease = context.configuration_xml_release.OrderByDescending(tm => tm.release_timestamp).Where(tm => (tm.ship.ship_id == shipid) && (tm.release_timestamp <= startdatetime)).FirstOrDefault();
+                    // Clears and refills in place, so the same collection instance stays bound.
+                    _allMessageDefSets.Clear();
                     if (xmlrelease != null)
                     {
                         Guid msgDefId = Guid.Empty;
