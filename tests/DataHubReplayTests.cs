@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using SimulatorManager.DAL;
 using SimulatorManager.ViewModel;
 using Xunit;
 
@@ -92,6 +93,32 @@ namespace Tests
                 Assert.Single(hub.WaitForLines("(NO DATA)", 1));
                 Assert.Equal("(NO DATA)", template.RawDataToView);
             }
+        }
+
+        [Fact]
+        public void CancelEndsTheReplayBeforeTheNextMessageAndOutputsThatNeverOpenedClose()
+        {
+            var definition = new MessageDef(Guid.NewGuid(), "Speed");
+            DateTime start = new DateTime(2021, 5, 1, 10, 0, 0);
+            for (int i = 1; i <= 3; i++)
+                Db.AddMessage(definition.MessageDefinitionID, start.AddMinutes(i), "v" + i);
+            // A TCP output whose server never opened: each send fails and is logged.
+            SimulatorTemplate template = Db.NewTemplate("2021-05-01 10:00", "2021-05-01 11:00", new OutputTCPSocketViewModel { UpdateRate = "1000" },
+                EnumOutputMode.OUTPUTMODE_TCPSOCKET, definition);
+
+            var cancel = new CancellationTokenSource();
+            var replay = new Thread(() => new QueueManager(template).SimulatorDataOperation(definition.MessageDefinitionID, cancel.Token));
+            replay.Start();
+            for (int i = 0; i < 100 && template.RawDataToView != "v1"; i++)
+                Thread.Sleep(50);
+            cancel.Cancel();
+            Assert.True(replay.Join(5000));
+            Assert.Equal("v1", template.RawDataToView);
+
+            template.OutputVM.Close();
+            var hubOutput = new OutputDataHubViewModel();
+            hubOutput.Send(new message { message_value = "v1" });
+            hubOutput.Close();
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Tests
 
             byte[] entropy = EncryptionManager.CreateRandomEntropy();
             Assert.Equal("s3cret!", RoundTrip("s3cret!", entropy, entropy));
-            Assert.Equal(string.Empty, RoundTrip("s3cret!", entropy, EncryptionManager.CreateRandomEntropy()));
+            Assert.Throws<CryptographicException>(() => RoundTrip("s3cret!", entropy, EncryptionManager.CreateRandomEntropy()));
         }
 
         [Fact]
@@ -34,6 +34,8 @@ namespace Tests
 
             Assert.True(EncryptionManager.Hashing.ValidateSaltedHashString(secret, salt, hash));
             Assert.False(EncryptionManager.Hashing.ValidateSaltedHashString(secret, salt + 1, hash));
+            Assert.False(EncryptionManager.Hashing.ValidateSaltedHashString(EncryptionManager.ConvertToSecureString("pässwörd"), salt,
+                EncryptionManager.Hashing.ComputeSaltedHash(EncryptionManager.ConvertToSecureString("pàsswòrd"), salt)));
         }
 
         [Fact]
@@ -43,6 +45,7 @@ namespace Tests
 
             Assert.True(EncryptionManager.Hashing.ValidateHashedString(EncryptionManager.ConvertToSecureString("password"), hash));
             Assert.False(EncryptionManager.Hashing.ValidateHashedString(EncryptionManager.ConvertToSecureString("Password"), hash));
+            Assert.False(EncryptionManager.Hashing.ValidateHashedString(EncryptionManager.ConvertToSecureString("pässwörd"), EncryptionManager.Hashing.ComputeHash("pàsswòrd")));
         }
 
         [Fact]

@@ -33,6 +33,24 @@ namespace Tests
         }
 
         [Fact]
+        public void ContinuousModeSetAfterThePathWritesAndAWriteWithNoPathIsOnlyReported()
+        {
+            string path;
+            Logger logger = NewLogger(out path);
+            logger.WriteLine("before");
+            logger.IsContinuous = true;
+            logger.WriteLine("continuous line");
+            logger.Dispose();
+            Assert.Contains("continuous line", File.ReadAllText(path));
+
+            int errors = 0;
+            logger.InternalLoggingError += (s, e) => errors++;
+            logger.OutputPath = null;
+            logger.WriteLine("lost");
+            Assert.Equal(2, errors);
+        }
+
+        [Fact]
         public void DailyIncrementMovesToTheDatedFileAndNoneMovesBack()
         {
             string path;

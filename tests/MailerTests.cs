@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -33,9 +34,10 @@ namespace Tests
 
                     Exception error = null;
                     bool sent = false;
-                    var mailer = new Mailer("127.0.0.1", port, Mailer.MailSecurity.None) { To = "to@example.com", Subject = "Test mail" };
+                    var mailer = new Mailer("127.0.0.1", port, Mailer.MailSecurity.None) { To = "to@example.com;other@example.com", Subject = "Test mail" };
+                    int sentCount = 0;
                     mailer.OnMailError += (s, e) => error = e;
-                    mailer.OnMailSent += (s, e) => sent = true;
+                    mailer.OnMailSent += (s, e) => { sent = true; sentCount++; };
 
                     mailer.SendMessage();
                     Assert.Contains("FROM", error.Message);
@@ -48,7 +50,24 @@ namespace Tests
 
                     string output = WaitFor(received, Path.GetFileName(attachment));
                     Assert.Contains("Subject: Test mail", output);
+                    Assert.Contains("other@example.com", output);
                     Assert.Single(Regex.Matches(output, "MESSAGE FOLLOWS"));
+
+                    // One mail a minute (here a second): the second in a minute is dropped, and each minute allows one again.
+                    mailer.FilesToAttach.Clear();
+                    mailer.AbortThreshold = 1;
+                    ((System.Timers.Timer)typeof(Mailer).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mailer)).Interval = 1000;
+                    for (int minute = 0; minute < 2; minute++)
+                    {
+                        sentCount = 0;
+                        mailer.SendMessage();
+                        mailer.SendMessage();
+                        Assert.Equal(1, sentCount);
+                        Thread.Sleep(1250);
+                    }
+                    sentCount = 0;
+                    mailer.SendMessage();
+                    Assert.Equal(1, sentCount);
                 }
                 finally
                 {

@@ -45,5 +45,27 @@ namespace Tests
             Assert.Equal(definitions.Select(d => d.MessageDefinitionID + " " + d.MessageDefinitionName),
                 read.SelectedMessageDefSets.Select(d => d.MessageDefinitionID + " " + d.MessageDefinitionName));
         }
+
+        [Fact]
+        public void TemplateWithNoOutputReadsBackItsDefinitions()
+        {
+            SimulatorTemplate template = Db.NewTemplate("2020-01-01 10:00", "2020-01-01 12:30", null, EnumOutputMode.OUTPUTMODE_NULL, new MessageDef(Guid.NewGuid(), "Speed"));
+
+            SimulatorTemplate read = Db.ReadXml(Db.WriteXml(template));
+
+            Assert.Equal("Speed", read.SelectedMessageDefSets.Single().MessageDefinitionName);
+        }
+
+        [Fact]
+        public void EndTakesTheReleaseBoundAfterTheStart()
+        {
+            var template = new SimulatorTemplate { Timestamp_Start = "2020-01-01 10:00" };
+
+            template.RetrievedfromDBTimestamp_End = "2020-01-01 12:00";
+            Assert.Equal("2020-01-01 12:00", template.Timestamp_End);
+
+            template.Timestamp_End = "2020-01-01 10:00";
+            Assert.Equal("2020-01-01 12:00", template.Timestamp_End);
+        }
     }
 }

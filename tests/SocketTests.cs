@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using JALVIRIO.Utilities.Communications;
@@ -30,15 +31,42 @@ namespace Tests
                 server.Stop();
                 server.Dispose();
             }
+
+            // A multicast server hears what is sent to its group; it listens from the pool, so send until it does.
+            port = Net.FreePort();
+            got.Reset();
+            var group = new UDP_Server(port) { MCastGroupAddress = IPAddress.Parse("239.255.42.1") };
+            group.IncomingUDPMessage += (s, e) => { received = e.Message; got.Set(); };
+            group.Start();
+            try
+            {
+                for (int i = 0; i < 50 && !got.IsSet; i++)
+                {
+                    UDP_Client.SendMessage("239.255.42.1", port, "hello group", true);
+                    got.Wait(100);
+                }
+                Assert.True(got.IsSet);
+                Assert.Equal("hello group", received);
+            }
+            finally
+            {
+                group.Stop();
+            }
         }
 
         [Fact]
-        public void UdpServerRefusesAPortOutOfRange()
+        public void UdpServerRefusesAPortOutOfRangeAndKeepsTheRemotePort()
         {
             var server = new UDP_Server();
 
             var error = Assert.Throws<ArgumentException>(() => server.Port = 70000);
             Assert.Contains("70000", error.Message);
+
+            int port = Net.FreePort();
+            var remote = new UDP_Server(port) { IsBroadcast = false, RemoteComputer = IPAddress.Loopback };
+            remote.Start();
+            remote.Stop();
+            Assert.Equal(port, remote.Port);
         }
 
         [Fact]

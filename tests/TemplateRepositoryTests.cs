@@ -60,6 +60,8 @@ namespace Tests
             Assert.Equal(1, repo.DeleteTemplate(row.template_id));
             repo.GetTemplate(row.template_id);
             Assert.Null(repo.ThisTemplate);
+            Assert.Equal(-1, repo.DeleteTemplate(row.template_id));
+            Assert.Equal(-1, repo.SaveTemplate(row.template_id, DateTime.Today, "<gone/>"));
         }
 
         [Fact]

@@ -51,8 +51,8 @@ namespace JALVIRIO.Encryption {
 																scope);
                 return ConvertToSecureString(Encoding.Unicode.GetString(decryptedData));
             }
-            catch {
-                return new SecureString();
+            catch (Exception e) {
+                throw new CryptographicException("The data could not be decrypted.", e);
             }
         }
 
@@ -128,7 +128,7 @@ namespace JALVIRIO.Encryption {
 			public static string ComputeSaltedHash ( SecureString sensitiveString, int salt ) {
 
 
-				ASCIIEncoding Encoding = new ASCIIEncoding();
+				UTF8Encoding Encoding = new UTF8Encoding();
 
 				byte[] source = Encoding.GetBytes ( EncryptionManager.ConvertToInsecureString ( sensitiveString ) );
 				byte[] bytSalt = new byte[4];
@@ -163,7 +163,7 @@ namespace JALVIRIO.Encryption {
 
 			public static string ComputeHash(string sensitiveString) {
 
-				var byteString = Encoding.ASCII.GetBytes(sensitiveString);
+				var byteString = Encoding.UTF8.GetBytes(sensitiveString);
 				byteString = new SHA256Managed().ComputeHash(byteString);
 
 				return Convert.ToBase64String(byteString);

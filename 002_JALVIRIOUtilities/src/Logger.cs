@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace JALVIRIO.Utilities
 {
@@ -103,6 +104,7 @@ namespace JALVIRIO.Utilities
         private FileIncrementor _fileIncrementor;
         private string _filePath = null;
         private StreamWriter _logStream;
+        private bool _isRetryingWrite;
 
         #endregion
 
@@ -301,6 +303,7 @@ namespace JALVIRIO.Utilities
         /// <remarks>
         ///     Singleton instances are treated on a per-app-domain basis.
         /// </remarks>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static Logger GetInstance()
         {
             if (_instances == null)
@@ -326,6 +329,7 @@ namespace JALVIRIO.Utilities
         /// <remarks>
         ///     Singleton instances are treated on a per-app-domain basis.
         /// </remarks>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static Logger GetInstance(string loggerName)
         {
             if (_instances == null)
@@ -670,10 +674,13 @@ namespace JALVIRIO.Utilities
             try
             {
                 // Non-continuous mode closes any leftover stream, appends through a fresh writer
-                // and disposes it. _logStream is null again between writes. A null OutputPath
+                // and disposes it. _logStream is null again between writes. Continuous mode opens
+                // its stream here if the path was set before IsContinuous was. A null OutputPath
                 // makes the writer constructor throw, which is then reported as an internal error.
                 if (IsContinuous)
                 {
+                    if (_logStream == null)
+                        _logStream = new StreamWriter(this.OutputPath, true) { AutoFlush = true };
                     writeToStream(str, index, includePrefix, isErrorMsg);
                 }
                 else
@@ -695,18 +702,20 @@ namespace JALVIRIO.Utilities
                 // If the log file has vanished, the stream is dropped and the path is reassigned
                 // to itself. This recreates the directory and, in continuous mode, reopens the
                 // stream. The write is then retried once through the prefixed overload, whatever
-                // the original prefix flags were.
+                // the original prefix flags were; a retry that fails too is only reported.
                 OnInternalLoggerError("Error inside logger when writting to log file!" + Environment.NewLine + e.Message, DateTime.UtcNow);
                 //reset the stream
                 lock (this)
                 {
-                    if (!File.Exists(this.OutputPath))
+                    if (!_isRetryingWrite && !File.Exists(this.OutputPath))
                     {
                         // The stream must be cleared before the path is reassigned, or the setter
                         // would try to write "Closing logger session" through the broken stream.
                         _logStream = null;
                         this.OutputPath = this.OutputPath;
-                        this.writeToDisk(str, index);
+                        _isRetryingWrite = true;
+                        try { this.writeToDisk(str, index); }
+                        finally { _isRetryingWrite = false; }
                     }
                 }
             }

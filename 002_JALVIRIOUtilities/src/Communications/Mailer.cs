@@ -43,7 +43,7 @@ namespace JALVIRIO.Utilities.Communications {
 		#region " Private Variables "
 		private string _appVersion;
 		private string _body;
-		private bool _ignoreCertErrors = true;
+		private bool _ignoreCertErrors = false;
 		private DataToSend _dataToSend;
 
 		private Logger _logger;
@@ -130,7 +130,7 @@ namespace JALVIRIO.Utilities.Communications {
 			}
 
 			if (_logger.OutputPath == null) {
-				_logger.OutputPath = System.IO.Path.Combine(Assembly.GetExecutingAssembly().Location, ".log");
+				_logger.OutputPath = Assembly.GetExecutingAssembly().Location + ".log";
 			}
 
 			BodyText = "";
@@ -300,7 +300,7 @@ namespace JALVIRIO.Utilities.Communications {
 				if (value == MailSecurity.TLS) {
 					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
 				} else {
-					ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+					ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
 				}
 			}
 		}
@@ -449,6 +449,7 @@ namespace JALVIRIO.Utilities.Communications {
 		private void enableMailThreshold(bool enabled) {
 			lock (this) {
 				if (enabled) {
+					if (_timer != null) _timer.Dispose();
 					_timer = new System.Timers.Timer();
 					_timer.Interval = 60000; //1 Minute
 					_timer.Elapsed += thresholdTimer_Elapsed;
@@ -459,6 +460,7 @@ namespace JALVIRIO.Utilities.Communications {
 					if (_timer != null) {
 						_timer.Stop();
 						_timer.Elapsed -= thresholdTimer_Elapsed;
+						_timer.Dispose();
 						_timer = null;
 					}
 				}
@@ -525,7 +527,7 @@ namespace JALVIRIO.Utilities.Communications {
 			Stream dataStream = null;
 			try {
 				_logger.WriteLine("Generating message.", 1);
-				using (MailMessage msg = new MailMessage(From, To, Subject, BodyText)) {
+				using (MailMessage msg = new MailMessage(From, To.Replace(';', ','), Subject, BodyText)) {
 					if (CC != null && CC.Length > 0) {
 						msg.CC.Add(CC);
 					}
@@ -593,7 +595,7 @@ namespace JALVIRIO.Utilities.Communications {
 		/// <param name="sender"></param>
 		/// <param name="e"><see cref="ElapsedEventArgs" /></param>
 		private void thresholdTimer_Elapsed(object sender, ElapsedEventArgs e) {
-			isAbortThresholdEnabled = false;
+			_mailThresholdCount = 0;
 		}
 		/// <summary>
 		/// Validates that this instance has enough information in the class for sending a message

@@ -76,9 +76,8 @@ namespace JALVIRIO.Utilities.Communications
       if (IsBroadcast) _client = new UdpClient(endPoint);
       else _client = new UdpClient(Dns.GetHostEntry(RemoteComputer).HostName, Port);
       // Records the port actually bound so the callback's re-arm and later restarts use it. In
-      // remote-computer mode this becomes the local port the client was given, not the remote
-      // port.
-      _port = ((IPEndPoint)_client.Client.LocalEndPoint).Port;
+      // remote-computer mode Port stays the remote port, so a restart connects to it again.
+      if (IsBroadcast) _port = ((IPEndPoint)_client.Client.LocalEndPoint).Port;
       _client.BeginReceive(ReceiveCallback, endPoint);
     }
     /// <summary> Codes for closing _client and stop this server from sending any more notifications </summary>
@@ -120,8 +119,8 @@ namespace JALVIRIO.Utilities.Communications
         {
           endPoint = new IPEndPoint(IPAddress.Any, _port);
           // The next receive is posted from the thread pool, so this callback returns before the
-          // next read begins.
-          ThreadPool.QueueUserWorkItem(delegate(object param0) { _client.BeginReceive(ReceiveCallback, endPoint); });
+          // next read begins. A Stop in between leaves no client to read from, and nothing is posted.
+          ThreadPool.QueueUserWorkItem(delegate(object param0) { try { _client.BeginReceive(ReceiveCallback, endPoint); } catch { } });
         }
       }
       catch{}
@@ -137,7 +136,6 @@ namespace JALVIRIO.Utilities.Communications
         {
           _client =new UdpClient(Port);
           _client.JoinMulticastGroup(endPoint.Address);
-          _client.Connect(endPoint);
           while (!done)
           {
             var data = _client.Receive(ref endPoint);

@@ -261,6 +261,7 @@ namespace SimulatorManager.Model
             using (var context = new callarelEntities())
             {
                 var itemToRemove = context.templates.Where(t => t.template_id == id).FirstOrDefault();
+                if (itemToRemove == null) return -1;
                 context.templates.Remove(itemToRemove);
                 return context.SaveChanges();
             }
@@ -274,6 +275,7 @@ namespace SimulatorManager.Model
             using (var context = new callarelEntities())
             {
                 var itemToSave = context.templates.Where(tm => tm.template_id == template_id).FirstOrDefault();
+                if (itemToSave == null) return -1;
 
                 itemToSave.template_xml = template_xml;
 

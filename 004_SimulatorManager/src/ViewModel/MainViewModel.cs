@@ -361,8 +361,8 @@ namespace SimulatorManager.ViewModel
                 }
 
                 int result = 0;
-                // Templates are deleted one at a time. On the first result of 0 the loop stops,
-                // and any already deleted stay in the list until the next refresh.
+                // Templates are deleted one at a time, and each leaves the list once deleted. On
+                // the first result of 0 the loop stops, and the rest stay in the list.
                 foreach (SimulatorTemplate item in templateList)
                 {
                     result = _repo.DeleteTemplate(item.TemplateID);
@@ -372,9 +372,10 @@ namespace SimulatorManager.ViewModel
                         MessageBox.Show("Failed to delete template(s).");
                         return;
                     }
+                    TemplateList.Remove(item);
                 }
-                // result holds only the last delete's return value, and items leave the list only
-                // when it is exactly 1.
+                // result holds only the last delete's return value; the items have already left
+                // the list above.
                 if (result == 1)
                 {
                     foreach (SimulatorTemplate item in templateList)
@@ -417,8 +418,8 @@ namespace SimulatorManager.ViewModel
             try
             {
                
-                // SelectedShip must be set here, because its ShipName is read below and only
-                // InvalidOperationException is caught.
+                // SelectedShip must be set here, because its ShipName is read below; without one
+                // the error is logged and no window opens.
                 TemplateViewModel createTemplateViewModel = ServiceLocator.Current.GetInstance<TemplateViewModel>();
 
                 // Preload the ship selection to the Create New Template Window
@@ -439,7 +440,7 @@ namespace SimulatorManager.ViewModel
                 executeGetTemplates();
 
             }
-            catch (InvalidOperationException ex)
+            catch (Exception ex)
             {
                 _logger.Error(ex, "MainViewModel::executeNewTemplateWindow - Error to open the CreateTemplate window dialog.");
             }

@@ -79,7 +79,7 @@ namespace SimulatorManager.ViewModel
          set
          {
             this.dataHubProvider = value;
-            RaisePropertyChanged("Port");
+            RaisePropertyChanged("DataHubProvide");
          }
       }
 
@@ -92,7 +92,7 @@ namespace SimulatorManager.ViewModel
          }
          catch (Exception ex)
          {
-            _logger.Error(ex, "OutputDataHubViewModel::Open() - Error connect to '{0}' URL='{1}'  PORT='{2}'.", this.DataHubProvide.HubName, URL, Port);
+            _logger.Error(ex, "OutputDataHubViewModel::Open() - Error connect to '{0}' URL='{1}'  PORT='{2}'.", this.DataHubProvide?.HubName, URL, Port);
          }
       }
 
@@ -112,7 +112,7 @@ namespace SimulatorManager.ViewModel
          }
          catch (Exception e)
          {
-            _logger.Error(e, "OutputDataHubViewModel::Send() - Error send data to '{0}' URL='{1}'  PORT='{2}'.", this.DataHubProvide.HubName, URL, Port);
+            _logger.Error(e, "OutputDataHubViewModel::Send() - Error send data to '{0}' URL='{1}'  PORT='{2}'.", this.DataHubProvide?.HubName, URL, Port);
          }
       }
    }

@@ -72,9 +72,9 @@ namespace SimulatorManager.ViewModel
       }
       public void Close()
       {
-         // Requires a server that Open created successfully.
-         tcpServer.Close();
-         tcpServer.Dispose();
+         // Closes nothing when Open created no server.
+         tcpServer?.Close();
+         tcpServer?.Dispose();
       }
 
       public void Send(DAL.message dataObj)

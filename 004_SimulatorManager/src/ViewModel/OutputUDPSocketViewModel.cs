@@ -105,8 +105,8 @@ namespace SimulatorManager.ViewModel
 
       public void Close()
       {
-         this.udpServer.Stop();
-         this.udpServer.Dispose();
+         this.udpServer?.Stop();
+         this.udpServer?.Dispose();
       }
 
       public void Send(DAL.message dataObj)

@@ -58,16 +58,17 @@ namespace SimulatorManager.ViewModel
                         }
 
                         //try to get the data from the queue
-                        while (queue.TryDequeue(out dataObj))
+                        while (!cancelSourceToken.IsCancellationRequested && queue.TryDequeue(out dataObj))
                         {
-                            // Cancellation is checked only between batches, so up to a full batch
-                            // can still be sent after cancel, for example 6000 messages at 1000 ms
-                            // is about 100 minutes.
+                            // Cancellation is checked before each message, so none is sent after
+                            // cancel.
                             _template.OutputVM.Send(dataObj);
                             _template.RawDataToView = dataObj.message_value;
                             Thread.Sleep(int.Parse(_template.OutputVM.UpdateRate));
                         }
                     }
+                    // An empty page after full ones means the window was used up: start again.
+                    else if (timesToRetrieveData > 0) { timesToRetrieveData = 0; }
                     else
                     {
                         // An empty result, including a repository failure which GetQueueRawData

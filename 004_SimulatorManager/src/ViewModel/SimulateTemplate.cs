@@ -96,11 +96,11 @@ namespace SimulatorManager.ViewModel
          }
          set
          {
-            // The end is accepted only when it lies strictly between the start and
+            // The end is accepted only when it lies after the start and no later than
             // RetrievedfromDBTimestamp_End. Otherwise it is ignored without notification. For
-            // example, with start 10:00 and limit 12:00, 11:00 is taken, while 10:00 and 12:00 are
+            // example, with start 10:00 and limit 12:00, 11:00 and 12:00 are taken, while 10:00 is
             // not.
-            if ((DateTime.Parse(value) < DateTime.Parse(RetrievedfromDBTimestamp_End))
+            if ((DateTime.Parse(value) <= _retrievedfromDBTimestamp_End)
                &&
                 (DateTime.Parse(value)>DateTime.Parse(Timestamp_Start)))
             {
@@ -283,6 +283,8 @@ namespace SimulatorManager.ViewModel
                OutputMode = EnumOutputMode.OUTPUTMODE_DATAHUB;
             }
 
+            // With no output mode the settings element is empty and has no end element.
+            bool noSettings = reader.IsEmptyElement;
             reader.ReadStartElement("OutputSetting");
 
             // The output object must exist before the per-mode fields are read into it. It
@@ -331,7 +333,7 @@ namespace SimulatorManager.ViewModel
                break;
             }
 
-            reader.ReadEndElement();
+            if (!noSettings) reader.ReadEndElement();
 
             reader.ReadStartElement("MessageDefCollection");
             // Each entry is loaded with IsSelected false. Entries are appended to any already in

@@ -357,8 +357,7 @@ namespace SimulatorManager.ViewModel
                     
                     result = _repo.CreateTemplate(aTemplate);
                     // The repository reports failure as 0, and any nonzero value is taken as
-                    // success. Exceptions land in the outer catch, which only logs them, so the
-                    // user gets no message in that case.
+                    // success. Exceptions land in the outer catch, which logs and shows them.
                     if (result == 0)
                         MessageBox.Show("Failed to create new template.  Try again or click Close to exit.");
                     else
@@ -387,7 +386,8 @@ namespace SimulatorManager.ViewModel
                     serializer.Serialize(xmlWriter, _thisTemplate);
 
                     result = _repo.SaveTemplate(ThisTemplate.TemplateID, DateTime.Today.ToLocalTime(), stringWriter.ToString());
-                    if (result == 0)
+                    // 0 or -1 (the template's row is gone) is a failure.
+                    if (result <= 0)
                         MessageBox.Show("Failed to save changes to the existing template.");
                     else
                     {
@@ -400,6 +400,7 @@ namespace SimulatorManager.ViewModel
             catch (Exception ex)
             {
                 _logger.Error(ex, "TemplateViewModel::ExecuteSave");
+                MessageBox.Show(ex.Message);
             }
         }
 
