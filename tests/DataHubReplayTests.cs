@@ -103,7 +103,7 @@ namespace Tests
             for (int i = 1; i <= 3; i++)
                 Db.AddMessage(definition.MessageDefinitionID, start.AddMinutes(i), "v" + i);
             // A TCP output whose server never opened: each send fails and is logged.
-            SimulatorTemplate template = Db.NewTemplate("2021-05-01 10:00", "2021-05-01 11:00", new OutputTCPSocketViewModel { UpdateRate = "1000" },
+            SimulatorTemplate template = Db.NewTemplate("2021-05-01 10:00", "2021-05-01 11:00", new OutputTCPSocketViewModel { UpdateRate = "2000" },
                 EnumOutputMode.OUTPUTMODE_TCPSOCKET, definition);
 
             var cancel = new CancellationTokenSource();

@@ -53,17 +53,20 @@ namespace Tests
                     Assert.Contains("other@example.com", output);
                     Assert.Single(Regex.Matches(output, "MESSAGE FOLLOWS"));
 
-                    // One mail a minute (here a second): the second in a minute is dropped, and each minute allows one again.
+                    // One mail a minute (here two seconds): the second in a minute is dropped, and each minute allows one again.
                     mailer.FilesToAttach.Clear();
                     mailer.AbortThreshold = 1;
-                    ((System.Timers.Timer)typeof(Mailer).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mailer)).Interval = 1000;
-                    for (int minute = 0; minute < 2; minute++)
+                    var minute = (System.Timers.Timer)typeof(Mailer).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mailer);
+                    var minuteOver = new AutoResetEvent(false);
+                    minute.Elapsed += (s, e) => minuteOver.Set();
+                    minute.Interval = 2000;
+                    for (int i = 0; i < 2; i++)
                     {
                         sentCount = 0;
                         mailer.SendMessage();
                         mailer.SendMessage();
                         Assert.Equal(1, sentCount);
-                        Thread.Sleep(1250);
+                        Assert.True(minuteOver.WaitOne(5000));
                     }
                     sentCount = 0;
                     mailer.SendMessage();
