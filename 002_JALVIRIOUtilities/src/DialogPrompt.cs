@@ -379,6 +379,7 @@ namespace JALVIRIO.Utilities {
                     g.Dispose();
 
                     e.Graphics.DrawImage(b, new Rectangle(tabPage2.ClientRectangle.X + tabPage2.Width / 2 - b.Width/2,tabPage2.ClientRectangle.Y + tabPage2.Height / 2 - b.Height/2,b.Width,b.Height));
+                    b.Dispose();
                 }
                 else
                 {
