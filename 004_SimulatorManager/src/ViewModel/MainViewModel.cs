@@ -374,15 +374,6 @@ namespace SimulatorManager.ViewModel
                     }
                     TemplateList.Remove(item);
                 }
-                // result holds only the last delete's return value; the items have already left
-                // the list above.
-                if (result == 1)
-                {
-                    foreach (SimulatorTemplate item in templateList)
-                    {
-                        TemplateList.Remove(item);
-                    }
-                }
             }
             catch (Exception ex)
             {
