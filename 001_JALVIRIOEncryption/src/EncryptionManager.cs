@@ -99,7 +99,7 @@ namespace JALVIRIO.Encryption {
             int allowedCharCount = _allowedChars.Length;
 
             for (int i = 0; i < PasswordLength; i++) {
-                chars[i] = _allowedChars[(int)randomBytes[i] % allowedCharCount];
+                chars[i] = _allowedChars[randomBytes[i] % allowedCharCount];
             }
 
 

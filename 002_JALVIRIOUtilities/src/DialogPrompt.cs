@@ -300,9 +300,8 @@ namespace JALVIRIO.Utilities {
 				// leaves out the gap after the last button: three buttons of 60 px with 13 px
 				// spacing need 3 * 73 - 13 = 206 px.
 				int buttonTop = (m_drawingArea.Height - m_messageArea.Height - m_controlSpacing) > requiredButtonHeight ? m_drawingArea.Top + m_messageArea.Height + (m_drawingArea.Height - m_messageArea.Height - requiredButtonHeight) / 2 : m_drawingArea.Bottom - requiredButtonHeight + m_controlSpacing;
-				Size messageSize_1 = m_messageArea.Size;
 				// The message area is trimmed to end 10 px above the first button.
-				m_messageArea.Size = new Size(messageSize_1.Width, buttonTop - m_messageArea.Top - 10);
+				m_messageArea.Size = new Size(m_messageArea.Width, buttonTop - m_messageArea.Top - 10);
 				m_buttons = new Button[m_options.Length];
 				for (int index = 0;  index < m_options.Length;  index++) {
 					// Buttons span the full drawing-area width, under the icon as well as the
@@ -326,7 +325,7 @@ namespace JALVIRIO.Utilities {
                     this.tabPage2 = new System.Windows.Forms.TabPage();
                     this.tabControl1.Controls.Add(this.tabPage1);
                     this.tabControl1.Controls.Add(this.tabPage2);
-                    this.tabControl1.Font = new System.Drawing.Font("Microsoft Sans Serif", 22F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+                    this.tabControl1.Font = new System.Drawing.Font("Microsoft Sans Serif", 22F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
                     this.tabControl1.Location = new System.Drawing.Point(m_messageArea.X, m_messageArea.Y);
                     this.tabControl1.Name = "tabControl1";
                     this.tabControl1.SelectedIndex = 0;
@@ -412,28 +411,19 @@ namespace JALVIRIO.Utilities {
 		/// Asterisk's, so those names also land here. Any other value yields null.
 		/// </summary>
 		private static System.Drawing.Icon lookupSystemIcon(System.Windows.Forms.MessageBoxIcon type) {
-			System.Drawing.Icon result;
 			switch (type) {
 			case System.Windows.Forms.MessageBoxIcon.Hand:
-                result = null;
-			    result = System.Drawing.Icon.FromHandle(JALVIRIO.Utilities.Properties.Resources.Error.GetHicon());
-				return result;
+				return System.Drawing.Icon.FromHandle(JALVIRIO.Utilities.Properties.Resources.Error.GetHicon());
 			case System.Windows.Forms.MessageBoxIcon.Exclamation:
-                result = null;
-                result = System.Drawing.Icon.FromHandle(JALVIRIO.Utilities.Properties.Resources.Warning.GetHicon());
-				return result;
+				return System.Drawing.Icon.FromHandle(JALVIRIO.Utilities.Properties.Resources.Warning.GetHicon());
 			case System.Windows.Forms.MessageBoxIcon.None:
 				return null;
 			case System.Windows.Forms.MessageBoxIcon.Question:
-                result = null;
-                result = System.Drawing.Icon.FromHandle(JALVIRIO.Utilities.Properties.Resources.Help.GetHicon());
-				return result;
+				return System.Drawing.Icon.FromHandle(JALVIRIO.Utilities.Properties.Resources.Help.GetHicon());
 			}
 			switch (type) {
 			case System.Windows.Forms.MessageBoxIcon.Asterisk:
-                result = null;
-                result = System.Drawing.Icon.FromHandle(JALVIRIO.Utilities.Properties.Resources.Information.GetHicon());
-				return result;
+				return System.Drawing.Icon.FromHandle(JALVIRIO.Utilities.Properties.Resources.Information.GetHicon());
 			}
 			return null;
 		}

@@ -520,7 +520,7 @@ namespace JALVIRIO.Utilities
         {
             lock (this)
             {
-                writeToDisk(Environment.NewLine ?? "", 0, false);
+                writeToDisk(Environment.NewLine, 0, false);
                 // Only the top border carries a timestamp, and isErrorMsg makes the timestamp end
                 // in a newline instead of the delimiter. All other box lines are written without a
                 // prefix.
@@ -557,7 +557,7 @@ namespace JALVIRIO.Utilities
                 }
 
                 writeToDisk("**************************************************************************************************************" + Environment.NewLine, 0, false);
-                writeToDisk(Environment.NewLine ?? "", 0, false);
+                writeToDisk(Environment.NewLine, 0, false);
             }
 
             // Raised outside the lock, after the whole box is written, and regardless of
@@ -740,7 +740,7 @@ namespace JALVIRIO.Utilities
                     // receives the message with those spaces but without the timestamp prefix.
                     msg = "  " + msg;
 
-                    _logStream.Write(includePrefix ? log + msg : (msg ?? ""));
+                    _logStream.Write(includePrefix ? log + msg : msg);
                     OnMessageLogged(msg, date);
                 }
             }

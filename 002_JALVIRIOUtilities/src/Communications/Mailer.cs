@@ -295,7 +295,7 @@ namespace JALVIRIO.Utilities.Communications {
 			get { return _encryption; }
 			set {
 				_logger.WriteLine(
-					"Changed mail setting \"Encryption\" from \"" + _encryption + "\" to \"" + value + "\"".ToString(), 2);
+					"Changed mail setting \"Encryption\" from \"" + _encryption + "\" to \"" + value + "\"", 2);
 				_encryption = value;
 				if (value == MailSecurity.TLS) {
 					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
@@ -336,7 +336,7 @@ namespace JALVIRIO.Utilities.Communications {
 			get { return _port; }
 			private set {
 				_logger.WriteLine(
-					"Changed mail setting \"Port\" from \"" + _port + "\" to \"" + value + "\"".ToString(), 2);
+					"Changed mail setting \"Port\" from \"" + _port + "\" to \"" + value + "\"", 2);
 				_port = value;
 			}
 		}

@@ -120,7 +120,7 @@ namespace JALVIRIO.Utilities.Communications
           endPoint = new IPEndPoint(IPAddress.Any, _port);
           // The next receive is posted from the thread pool, so this callback returns before the
           // next read begins. A Stop in between leaves no client to read from, and nothing is posted.
-          ThreadPool.QueueUserWorkItem(delegate(object param0) { try { _client.BeginReceive(ReceiveCallback, endPoint); } catch { } });
+          ThreadPool.QueueUserWorkItem(delegate(object state) { try { _client.BeginReceive(ReceiveCallback, endPoint); } catch { } });
         }
       }
       catch{}
@@ -145,9 +145,8 @@ namespace JALVIRIO.Utilities.Communications
             if (_stopListening) done = true;
           }        
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-          var m = ex.Message;
         }
         finally
         {
