@@ -1,4 +1,3 @@
-using CALLAREL.AlarmModel;
 using CALLAREL.SignalR;
 using NLog;
 

@@ -142,8 +142,7 @@ namespace SimulatorManager.Model
                     _alltemplates.Add(tmp);
                 }
             }
-            int iTemplateCount = _alltemplates.Count;
-            return iTemplateCount;
+            return _alltemplates.Count;
         }
 
         //
@@ -223,11 +222,11 @@ namespace SimulatorManager.Model
                     }
 
                     // The end is the first release after the start, or now if there is none.
-                    var xmlrelease1 = context.configuration_xml_release.OrderBy(tm => tm.release_timestamp).Where(tm => (tm.ship.ship_id == shipid) && (tm.release_timestamp > startdatetime)).FirstOrDefault();
+                    var xmlreleaseEnd = context.configuration_xml_release.OrderBy(tm => tm.release_timestamp).Where(tm => (tm.ship.ship_id == shipid) && (tm.release_timestamp > startdatetime)).FirstOrDefault();
 
-                    if (xmlrelease1 != null)
+                    if (xmlreleaseEnd != null)
                     {
-                        _endDateTime = xmlrelease1.release_timestamp;
+                        _endDateTime = xmlreleaseEnd.release_timestamp;
                     }
                     else
                     {

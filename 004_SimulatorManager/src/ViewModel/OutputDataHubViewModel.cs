@@ -102,11 +102,11 @@ namespace SimulatorManager.ViewModel
          this.dataHubProvider = null;
       }
 
-      public void Send(DAL.message dDataObj)
+      public void Send(DAL.message dataObj)
       {
          try
          {
-            DataHubProvide.InvokeObservation(dDataObj.message_value,  dDataObj.timestamp, dDataObj.message_definition_id, false);
+            DataHubProvide.InvokeObservation(dataObj.message_value,  dataObj.timestamp, dataObj.message_definition_id, false);
             // Counts only sends that did not throw.
             MessagesSent++;
          }

@@ -119,7 +119,7 @@ namespace SimulatorManager.ViewModel
                this.IpText,
                int.Parse(_port),
                dataObj.message_value,
-               (this.CurrentUDP == UDP.Multicast) ? true : false);
+               this.CurrentUDP == UDP.Multicast);
 
             MessagesSent++;
          }
@@ -143,7 +143,7 @@ namespace SimulatorManager.ViewModel
 
             this.currentUDP = value;
 
-            this.RaisePropertyChanged("ThisUdptyle");
+            this.RaisePropertyChanged("CurrentUDP");
             this.RaisePropertyChanged("IsBroadcast");
             this.RaisePropertyChanged("IsMulticast");
          }

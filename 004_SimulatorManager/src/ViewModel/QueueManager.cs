@@ -31,8 +31,8 @@ namespace SimulatorManager.ViewModel
         {
             try
             {
-                message dataObj = new message();
-                ObservableCollection<message> messages = new ObservableCollection<message>();
+                message dataObj;
+                ObservableCollection<message> messages;
                 ConcurrentQueue<message> queue = new ConcurrentQueue<message>();
                 int timesToRetrieveData = 0;
 

@@ -330,10 +330,10 @@ namespace SimulatorManager.ViewModel
                     aTemplate.template_id = Guid.NewGuid();
                     // The name is the ship code joined to the new GUID with a hyphen. It is unique
                     // per record without needing a database lookup.
-                    aTemplate.template_name = string.Format("{0}-{1}", SelectedShip.ShipCode, aTemplate.template_id.ToString());
-                    // DateTime.Today is already local time with the time part set to midnight, so
-                    // only the date is recorded.
-                    aTemplate.last_used_date = DateTime.Today.ToLocalTime(); // local time
+                    aTemplate.template_name = string.Format("{0}-{1}", SelectedShip.ShipCode, aTemplate.template_id);
+                    // DateTime.Today is local time with the time part set to midnight, so only the
+                    // date is recorded.
+                    aTemplate.last_used_date = DateTime.Today;
 
                     // Serialize Template
                     XmlWriterSettings settings = new XmlWriterSettings();
@@ -385,7 +385,7 @@ namespace SimulatorManager.ViewModel
                     // on its root.
                     serializer.Serialize(xmlWriter, _thisTemplate);
 
-                    result = _repo.SaveTemplate(ThisTemplate.TemplateID, DateTime.Today.ToLocalTime(), stringWriter.ToString());
+                    result = _repo.SaveTemplate(ThisTemplate.TemplateID, DateTime.Today, stringWriter.ToString());
                     // 0 or -1 (the template's row is gone) is a failure.
                     if (result <= 0)
                         MessageBox.Show("Failed to save changes to the existing template.");

@@ -216,7 +216,7 @@ namespace SimulatorManager.ViewModel
       public System.Xml.Schema.XmlSchema GetSchema()
       {
          // The XML layout is defined by ReadXml and WriteXml, not by a schema.
-         return (null);
+         return null;
       }
 
       /// <summary>
