@@ -287,7 +287,7 @@ namespace SimulatorManager.Model
         //     Gets Message objects filtered by definition id and filtered based on simulation speed and reduction ratio
         public ObservableCollection<message> GetMessages(Guid msgdefId, DateTime startdate, DateTime enddate, int times)
         {
-            int mult = times * 6000; //6000 is the delta adjustment
+            int mult = times * QueueManager.MESSAGE_BATCH;
             ObservableCollection<message> msgSet = new ObservableCollection<message>();
             IQueryable<message> msgQuery;
             string strMessage;
@@ -298,7 +298,7 @@ namespace SimulatorManager.Model
                     msgQuery = (from tm in context.messages 
                                 where tm.message_definition_id == msgdefId  && tm.timestamp <= enddate && tm.timestamp >= startdate
                                 orderby tm.timestamp
-                                select tm).Skip(mult).Take(6000);
+                                select tm).Skip(mult).Take(QueueManager.MESSAGE_BATCH);
 
                     if (msgQuery != null)
                     {

@@ -11,10 +11,10 @@ namespace SimulatorManager.ViewModel
     internal class QueueManager
     {
         /// <summary>
-        /// Must match the page size the repository uses, since a result smaller than this is taken
-        /// to mean the window is exhausted.
+        /// The page size the repository uses; a result smaller than this is taken to mean the
+        /// window is exhausted.
         /// </summary>
-        private const int MESSAGE_BATCH = 6000;
+        internal const int MESSAGE_BATCH = 6000;
         private const string NO_DATA = "(NO DATA)";
 
         private readonly TemplateRepository _templateRepository = new TemplateRepository();
